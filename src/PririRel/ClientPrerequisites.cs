@@ -24,9 +24,9 @@ namespace PririRel
         public static bool ProbeVersion(string version)
         {
             System.Version parsed;
-            // The round-trip check rejects forms like "9.0" or leading zeros, so only a canonical
-            // four-part version reaches the manifest text.
-            if (!System.Version.TryParse(version, out parsed) ||
+            // A version of fewer than four parts and the round-trip check reject forms like "9.0" or
+            // leading zeros, so only a canonical four-part version reaches the manifest text.
+            if (!System.Version.TryParse(version, out parsed) || parsed.Revision < 0 ||
                 parsed.ToString() != version) return false;
             // A fresh random directory per call keeps concurrent probes from sharing a manifest
             // file.

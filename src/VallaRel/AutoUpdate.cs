@@ -240,7 +240,7 @@ namespace VallaRel
                 throw new InvalidDataException("Envelope bounds");
             Dictionary<string, object> outer = JsonObject(envelope, "version", "keyId", "algorithm", "payload", "signature");
             // Only envelope version 1, with this exact key id and RS256, is accepted.
-            if (Integer(outer, "version", 1, 1) != 1 || StringField(outer, "keyId") != "landato-update-20261001-v1" ||
+            if (Integer(outer, "version", 1, 1) != 1 || StringField(outer, "keyId") != UpdateTrust.KeyId ||
                 StringField(outer, "algorithm") != "RS256") throw new InvalidDataException("Unknown update trust");
             string payloadText = StringField(outer, "payload"), signatureText = StringField(outer, "signature");
             byte[] payload = Convert.FromBase64String(payloadText), signature = Convert.FromBase64String(signatureText);
@@ -253,7 +253,7 @@ namespace VallaRel
             using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
             {
                 rsa.PersistKeyInCsp = false;
-                rsa.ImportParameters(new RSAParameters { Modulus = Convert.FromBase64String("pV2XJMR567lBlXRtDab5N/CL7cCclDhtk7oICxSsRX/pQdk6zB7m+1UCEQ67a7dkcDehIaynKfmH3g5cVTQo/rQ9mbzlZ2FaDwhU6UWkZy2r2gNkMiE4r+vBZ3d8EtaVuVSHqyWJvnBIqxdulSPp5egf9CNFCrLutmE7Qq7d4L3fopqLchVdLC2PK+zI3aQVbSfrLWNxgkUASijH9vz+MGF2K7e4xLwrn6Ke0jGEKaERqr6gbBzjPQAxZFOcYY/CR1WCNSEkpSsxn5bGApWaUu87UNQxxfvrEihP0ydr/rTfJay6SDPYzLSh5AqEVyf5dc/W6X9qrxOaGunwH/H5LmhnKIGKG695McB95hgNfM2HYb1YttlF/sYRuKPggiw3k13MOaXRtvlY9kXhC+I+eModeTEHPzf3A39g+/rm2IAVSVIEIpcEsH42O3ljV7ih69XyaZq+bgh7YGVtEkg5iW+oUqflE37A3t+XLCaxWjluhrPIzdsTiGbpDi7ctnl3"), Exponent = Convert.FromBase64String("AQAB") });
+                rsa.ImportParameters(new RSAParameters { Modulus = Convert.FromBase64String(UpdateTrust.PublicModulusBase64), Exponent = Convert.FromBase64String(UpdateTrust.PublicExponentBase64) });
                 if (!rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), signature)) throw new CryptographicException("Update signature");
             }
             Dictionary<string, object> value = JsonObject(payload, "version", "product", "channel", "sequence", "release", "files", "remove");
@@ -332,25 +332,25 @@ namespace VallaRel
         {
             // Only the manifest or a blob named by a 64-hex digest can be requested. This keeps
             // the path free of characters that could break the request line.
-            if (path != "/updates/v1/stable.json" && (!path.StartsWith("/updates/v1/blobs/", StringComparison.Ordinal) ||
-                !Digest(path.Substring("/updates/v1/blobs/".Length)))) throw new InvalidDataException("Update endpoint");
+            if (path != UpdateTrust.FeedPath && (!path.StartsWith(UpdateTrust.BlobPrefix, StringComparison.Ordinal) ||
+                !Digest(path.Substring(UpdateTrust.BlobPrefix.Length)))) throw new InvalidDataException("Update endpoint");
             using (TcpClient socket = new TcpClient())
-            using (System.Threading.Timer wall = new System.Threading.Timer(delegate { socket.Close(); }, null, path == "/updates/v1/stable.json" ? 20000 : 600000, Timeout.Infinite))
+            using (System.Threading.Timer wall = new System.Threading.Timer(delegate { socket.Close(); }, null, path == UpdateTrust.FeedPath ? 20000 : 600000, Timeout.Infinite))
             {
-                var connecting = socket.BeginConnect("203.0.113.10", 443, null, null);
+                var connecting = socket.BeginConnect(UpdateTrust.ServerAddress, 443, null, null);
                 using (WaitHandle ready = connecting.AsyncWaitHandle)
                 if (!ready.WaitOne(5000)) throw new IOException("Update connection timeout");
                 socket.EndConnect(connecting); socket.ReceiveTimeout = 15000; socket.SendTimeout = 15000;
                 using (SslStream tls = new SslStream(socket.GetStream(), false, delegate (object sender, System.Security.Cryptography.X509Certificates.X509Certificate cert, System.Security.Cryptography.X509Certificates.X509Chain chain, SslPolicyErrors errors) {
-                    // The server certificate is accepted only when its SHA-256 matches this value;
-                    // chain policy errors are ignored. Replacing the server certificate requires
-                    // changing this value.
-                    return cert != null && HashBytes(cert.GetRawCertData()) == "c08085fe7c0c2e88a533499c260a787f4766b132db82594732e84f9a75a34bdc"; }))
+                    // The server certificate is accepted only when its SHA-256 matches
+                    // UpdateTrust.CertificateSha256; chain policy errors are ignored. Replacing the
+                    // server certificate requires changing that value.
+                    return cert != null && HashBytes(cert.GetRawCertData()) == UpdateTrust.CertificateSha256; }))
                 {
                     tls.ReadTimeout = 15000; tls.WriteTimeout = 15000;
                     // Certificate revocation checking is off; the pin above is what decides trust.
-                    tls.AuthenticateAsClient("updates.example", null, SslProtocols.Tls12, false);
-                    byte[] request = Encoding.ASCII.GetBytes("GET " + path + " HTTP/1.1\r\nHost: updates.example\r\nUser-Agent: VallaRel/2\r\nAccept-Encoding: identity\r\nConnection: close\r\n\r\n");
+                    tls.AuthenticateAsClient(UpdateTrust.Host, null, SslProtocols.Tls12, false);
+                    byte[] request = Encoding.ASCII.GetBytes("GET " + path + " HTTP/1.1\r\nHost: " + UpdateTrust.Host + "\r\nUser-Agent: VallaRel/2\r\nAccept-Encoding: identity\r\nConnection: close\r\n\r\n");
                     tls.Write(request, 0, request.Length); tls.Flush();
                     List<byte> header = new List<byte>();
                     for (int state = 0; state != 4; ) { int raw = tls.ReadByte(); if (raw < 0 || header.Count >= 16384) throw new IOException("Update response header"); header.Add((byte)raw);
@@ -415,7 +415,7 @@ namespace VallaRel
                 using (FileStream output = new FileStream(blob, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
                     int percentage = -1;
-                    Download("/updates/v1/blobs/" + file.sha256, output, file.size, 536870912L, delegate (long written) {
+                    Download(UpdateTrust.BlobPrefix + file.sha256, output, file.size, 536870912L, delegate (long written) {
                         int current1 = file.size == 0 ? 100 : (int)(written * 100 / file.size);
                         if (current1 != percentage) { percentage = current1; status("Güncelleme indiriliyor · %" + current1); }
                     });
@@ -551,7 +551,7 @@ namespace VallaRel
             CleanupWorkers(root);
             status("Güncelleme kontrol ediliyor…");
             byte[] envelope;
-            try { using (MemoryStream buffer = new MemoryStream()) { Download("/updates/v1/stable.json", buffer, -1, EnvelopeLimit, null); envelope = buffer.ToArray(); } }
+            try { using (MemoryStream buffer = new MemoryStream()) { Download(UpdateTrust.FeedPath, buffer, -1, EnvelopeLimit, null); envelope = buffer.ToArray(); } }
             catch (IOException) { if (standalone) throw; return false; }
             catch (SocketException) { if (standalone) throw; return false; }
             catch (ObjectDisposedException) { if (standalone) throw; return false; }

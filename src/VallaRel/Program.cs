@@ -31,7 +31,12 @@ namespace VallaRel
             // The scope joins the user SID and the upper-cased install path, so one copy may run
             // per user and folder whatever the path's letter case.
             using (WindowsIdentity current = WindowsIdentity.GetCurrent())
-                identity = current.User.Value + "|" + baseDirFull.ToUpperInvariant();
+            {
+                // Mono has no SID for the user; its name keeps the scope per user there.
+                try { identity = current.User.Value; }
+                catch (NotImplementedException) { identity = current.Name; }
+                identity += "|" + baseDirFull.ToUpperInvariant();
+            }
             string scopeHash;
             using (SHA256 sha256 = SHA256.Create())
                 scopeHash = BitConverter.ToString(sha256.ComputeHash(Encoding.UTF8.GetBytes(identity))).Replace("-", String.Empty).Substring(0, 24);
