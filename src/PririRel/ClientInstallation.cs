@@ -53,12 +53,13 @@ namespace PririRel
                 throw new InvalidDataException("Client installation record");
             ProcessStartInfo startInfo = new ProcessStartInfo(Path.Combine(root, "VallaRel.exe")) { UseShellExecute = false, WorkingDirectory = root };
             string python = Path.Combine(root, "runtime", "python"), node = Path.Combine(root, "runtime", "node");
+            bool hasPython = Directory.Exists(python);
             string path = startInfo.EnvironmentVariables["PATH"] ?? String.Empty;
             if (Directory.Exists(node)) path = node + Path.PathSeparator + path;
-            if (Directory.Exists(python)) path = python + Path.PathSeparator + path;
+            if (hasPython) path = python + Path.PathSeparator + path;
             startInfo.EnvironmentVariables["PATH"] = path;
             startInfo.EnvironmentVariables["LANDATO_GAME_DIR"] = gameDirectory;
-            if (Directory.Exists(python)) startInfo.EnvironmentVariables["PYTHONHOME"] = python;
+            if (hasPython) startInfo.EnvironmentVariables["PYTHONHOME"] = python;
             else startInfo.EnvironmentVariables.Remove("PYTHONHOME");
             if (pythonPath.Length != 0) startInfo.EnvironmentVariables["PYTHONPATH"] = pythonPath;
             else startInfo.EnvironmentVariables.Remove("PYTHONPATH");
