@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using PririRel;
 using Xunit;
@@ -14,6 +15,26 @@ namespace VallaRel.Tests
             Assert.Equal(0, ClientPrerequisites.Ensure(root, () => true, file => ++runs));
             Assert.Equal(20, ClientPrerequisites.Ensure(root, () => false, file => ++runs));
             Assert.Equal(0, runs);
+        }
+
+        [Fact]
+        public void InstallPrerequisitesCommandAnswersFromTheSideBySideStore()
+        {
+            string root = TestFiles.NewFolder();
+            string store = TestFiles.NewFolder();
+            string saved = Environment.GetEnvironmentVariable("WINSXS_DIR");
+            try
+            {
+                Environment.SetEnvironmentVariable("WINSXS_DIR", TestFiles.NewFolder());
+                Assert.Equal(20, ClientInstallation.RunConfigurationCommand(root, new[] { "--install-prerequisites" }));
+                Directory.CreateDirectory(Path.Combine(store, "Microsoft.VC90.CRT_9.0.21022.8"));
+                Environment.SetEnvironmentVariable("WINSXS_DIR", store);
+                Assert.Equal(0, ClientInstallation.RunConfigurationCommand(root, new[] { "--install-prerequisites" }));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("WINSXS_DIR", saved);
+            }
         }
 
         [Fact]
