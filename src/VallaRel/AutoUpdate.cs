@@ -533,15 +533,16 @@ namespace VallaRel
                     catch (ArgumentException) { }
         }
 
-        private static bool CheckCore(string workspace, Action<string> status)
+        private static bool CheckCore(string workspace, Action<string> status, out bool standalone)
         {
+            standalone = false;
             // A workspace that holds the manifest is used as the root. Otherwise the root comes
             // from the registry, and the method returns false when neither exists.
             string root = File.Exists(Path.Combine(workspace, "client-payload-manifest.json")) ? Canonical(workspace) : RegisteredRoot();
             if (root == null) return false;
             // Standalone means the launcher is not running from the installation itself. Network
             // failures are then rethrown instead of letting the launch continue.
-            bool standalone = !string.Equals(Canonical(workspace), root, StringComparison.OrdinalIgnoreCase);
+            standalone = !string.Equals(Canonical(workspace), root, StringComparison.OrdinalIgnoreCase);
             string package = Path.Combine(UpdateDirectory(root), "pending");
             // A pending package from an earlier run is finished before any new check is made.
             if (Directory.Exists(package))
@@ -573,7 +574,7 @@ namespace VallaRel
 
         internal static bool CheckBeforeLaunch(string workspace)
         {
-            bool handoff = false; Exception failure = null;
+            bool handoff = false, standalone = false; Exception failure = null;
             using (Form dialog = new Form { Text = "VallaRel", Width = 390, Height = 128, FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterScreen, MaximizeBox = false, MinimizeBox = false, ControlBox = false, BackColor = Color.FromArgb(24, 26, 29) })
             using (Label label = new Label { Text = "Güncelleme kontrol ediliyor…", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, ForeColor = Color.White, Font = new Font("Segoe UI", 10F) })
             {
@@ -584,12 +585,13 @@ namespace VallaRel
                     try { handoff = await Task.Factory.StartNew<bool>(delegate {
                             return CheckCore(workspace, delegate(string text) {
                                 if (!dialog.IsDisposed && dialog.IsHandleCreated) dialog.BeginInvoke((Action)(delegate { if (!label.IsDisposed) label.Text = text; }));
-                            }); }); }
+                            }, out standalone); }); }
                     catch (Exception ex) { failure = ex; }
                     finally { dialog.Close(); }
                 }; dialog.ShowDialog(); }
-            // Any failure during the check means no handoff, so the caller continues with the
-            // current files.
+            // A failure in the installed launcher means no handoff, so the caller continues with
+            // the current files; a standalone copy's failure goes to the caller instead.
+            if (failure != null && standalone) throw failure;
             if (failure != null) return false;
             return handoff;
         }

@@ -42,8 +42,18 @@ namespace VallaRel
         {
             SetState(LauncherState.Starting, "Oyun başlatılıyor…");
             // A handoff means an update worker or the installed launcher takes over; the worker
-            // waits for this process to end.
-            if (!skipUpdateCheck && AutoUpdate.CheckBeforeLaunch(workspace))
+            // waits for this process to end. A standalone copy's failed check ends the start.
+            bool handoff;
+            try
+            {
+                handoff = !skipUpdateCheck && AutoUpdate.CheckBeforeLaunch(workspace);
+            }
+            catch (Exception ex)
+            {
+                SetState(LauncherState.Error, "Güncelleme kontrol edilemedi: " + ex.Message);
+                return;
+            }
+            if (handoff)
             {
                 Close();
                 return;

@@ -49,15 +49,17 @@ namespace VallaRel
                     MessageBox.Show("VallaRel zaten açık. Görev çubuğundaki pencereyi kullan.", "VallaRel", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return 0;
                 }
+                bool installationChecked = false;
                 try
                 {
                     InitializeInstalledEnvironment(baseDirFull);
+                    installationChecked = true;
                     Application.Run(new LauncherForm(baseDirFull, false));
                     return 0;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    MessageBox.Show("Kurulum doğrulanamadı. Setup.exe dosyasını yeniden çalıştırın.", "Landato Test", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show(installationChecked ? "VallaRel beklenmeyen bir hatayla kapandı: " + ex.Message : "Kurulum doğrulanamadı. Setup.exe dosyasını yeniden çalıştırın.", "Landato Test", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return 1;
                 }
                 finally
