@@ -405,18 +405,18 @@ namespace VallaRel
                 // when it is first written, later in this loop.
                 if (File.Exists(blob)) continue;
                 status("Güncelleme indiriliyor (" + done + "/" + release.files.Length + ")");
-                string current = SafePath(root, file.path, true); bool staged1 = false;
+                string current = SafePath(root, file.path, true); bool copied = false;
                 // An installed file that already matches the size and hash is copied instead of
                 // downloaded. The check at the end of the loop hashes the copy again.
                 if (File.Exists(current) && new FileInfo(current).Length == file.size && HashFile(current) == file.sha256)
-                { File.Copy(current, blob, false); staged1 = true; }
-                if (!staged1)
+                { File.Copy(current, blob, false); copied = true; }
+                if (!copied)
                 using (FileStream output = new FileStream(blob, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
                     int percentage = -1;
                     Download(UpdateTrust.BlobPrefix + file.sha256, output, file.size, 536870912L, delegate (long written) {
-                        int current1 = file.size == 0 ? 100 : (int)(written * 100 / file.size);
-                        if (current1 != percentage) { percentage = current1; status("Güncelleme indiriliyor · %" + current1); }
+                        int percent = file.size == 0 ? 100 : (int)(written * 100 / file.size);
+                        if (percent != percentage) { percentage = percent; status("Güncelleme indiriliyor · %" + percent); }
                     });
                     output.Flush(true);
                 }
