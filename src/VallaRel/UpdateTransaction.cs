@@ -114,15 +114,15 @@ namespace VallaRel {
    // other whatever the path casing. An abandoned mutex still counts as acquired.
    string mutex="Global\\LandatoTest.Update."+AutoUpdate.HashBytes(Encoding.UTF8.GetBytes(root.ToUpperInvariant()));using(var guard=new Mutex(false,mutex)){bool acquired=false,completed=false;var files=new Dictionary<string,FileStream>(StringComparer.OrdinalIgnoreCase);var blobs=new HashSet<string>(StringComparer.Ordinal);
     try{try{acquired=guard.WaitOne(0);}catch(AbandonedMutexException){acquired=true;}if(!acquired)Fail("Update already active");if(!resume&&NeedsRecovery(root))Fail("Pending update must complete first");EnsureClosed(root);
-     byte[] envelopeBytes=AutoUpdate.ReadSmall(AutoUpdate.SafePath(package,"envelope.json",false),786432);UpdateRelease envelope=AutoUpdate.Verify(envelopeBytes);AutoUpdate.CheckSequence(root,envelopeBytes);
+     byte[] envelopeBytes=AutoUpdate.ReadSmall(AutoUpdate.SafePath(package,"envelope.json",false),AutoUpdate.EnvelopeLimit);UpdateRelease envelope=AutoUpdate.Verify(envelopeBytes);AutoUpdate.CheckSequence(root,envelopeBytes);
      var targetFiles=new Dictionary<string,UpdateFile>(StringComparer.OrdinalIgnoreCase);var removals=new Dictionary<string,UpdateRemoval>(StringComparer.OrdinalIgnoreCase);UpdateFile payload=null;long total=0;
      // Each blob is checked against its envelope size and hash before use. The combined size may
      // be at most 1 GiB (1073741824 bytes).
      foreach(UpdateFile file in envelope.files){if(file.path==ManifestName)payload=file;else if(!Owned(file.path)||file.path=="Landato-Test.exe")Fail("Unsupported update target");if((total+=file.size)>1073741824L)Fail("Package byte bound");string source=AutoUpdate.SafePath(package,"blobs/"+file.sha256,false);if(new FileInfo(source).Length!=file.size||AutoUpdate.HashFile(source)!=file.sha256)Fail("Package blob mismatch");targetFiles.Add(file.path,file);blobs.Add(file.sha256);}
-     if(payload==null||payload.size>786432L)Fail("Signed receipt required");foreach(UpdateRemoval removal in envelope.remove)removals.Add(removal.path,removal);
-     byte[] signedManifest=AutoUpdate.ReadSmall(AutoUpdate.SafePath(package,"blobs/"+payload.sha256,false),786432);var signed=Manifest(signedManifest,true);
+     if(payload==null||payload.size>AutoUpdate.EnvelopeLimit)Fail("Signed receipt required");foreach(UpdateRemoval removal in envelope.remove)removals.Add(removal.path,removal);
+     byte[] signedManifest=AutoUpdate.ReadSmall(AutoUpdate.SafePath(package,"blobs/"+payload.sha256,false),AutoUpdate.EnvelopeLimit);var signed=Manifest(signedManifest,true);
      foreach(UpdateRemoval authority in LayoutRemovals(signedManifest,signed)){if(removals.ContainsKey(authority.path))Fail("Duplicate retirement authority");removals.Add(authority.path,authority);}
-     string currentPath=Location(root,ManifestName);files.Add(ManifestName,Guard(currentPath,false));long currentSize=files[ManifestName].Length;if(currentSize<1||currentSize>786432)Fail("Current manifest bound");
+     string currentPath=Location(root,ManifestName);files.Add(ManifestName,Guard(currentPath,false));long currentSize=files[ManifestName].Length;if(currentSize<1||currentSize>AutoUpdate.EnvelopeLimit)Fail("Current manifest bound");
      byte[] currentBytes=new byte[(int)currentSize];int read=0,chunk;while(read<currentBytes.Length&&(chunk=files[ManifestName].Read(currentBytes,read,currentBytes.Length-read))>0)read+=chunk;if(read!=currentBytes.Length)Fail("Short manifest");var current=Manifest(currentBytes,false);bool sameManifest=AutoUpdate.HashBytes(currentBytes)==payload.sha256;
      // Every file in the current manifest must be accounted for. It either keeps its signed size
      // and hash, is replaced by an envelope file, or is retired by a removal whose allowed hashes
