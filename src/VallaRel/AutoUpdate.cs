@@ -619,8 +619,7 @@ namespace VallaRel
                 UpdateRelease release = Verify(ReadSmall(Path.Combine(package, "envelope.json"), EnvelopeLimit));
                 if (release.files.Length == 0) throw new InvalidDataException("Empty worker package");
                 try { using (Process parent = Process.GetProcessById(parentId)) {
-                    DateTime parentStart = parent.StartTime;
-                    if (parentStart.ToUniversalTime().Ticks != parentTicks) throw new InvalidDataException("Parent identity");
+                    if (parent.StartTime.ToUniversalTime().Ticks != parentTicks) throw new InvalidDataException("Parent identity");
                     if (!parent.WaitForExit(30000)) throw new IOException("Launcher still running"); } }
                 catch (ArgumentException) { }
                 UpdateTransaction.Apply(root, package);

@@ -14,8 +14,7 @@ namespace VallaRel
         [STAThread]
         private static int Main(string[] args)
         {
-            string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-            string baseDirFull = Path.GetFullPath(baseDir);
+            string baseDirFull = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory);
             int updateResult;
             // The update worker runs before the single-instance check, so an update worker never
             // holds the mutex.

@@ -72,7 +72,7 @@ namespace VallaRel {
   /// is open, and the file's bytes cannot change between hashing and publishing. Delete access is
   /// requested only for files that will be retired.
   /// </summary>
-  static FileStream Guard(string path,bool removal=false){ AutoUpdate.Ordinary(path,false); uint access=(uint)(removal?(0x80000000|0x00010000):0x80000000);SafeFileHandle handle=CreateFile(path,access,0x00000004,IntPtr.Zero,3,0x00000080,IntPtr.Zero);if(handle.IsInvalid)throw new Win32Exception(Marshal.GetLastWin32Error());try{return new FileStream(handle,FileAccess.Read,65536,false);}catch{handle.Dispose();throw;}}
+  static FileStream Guard(string path,bool removal=false){ AutoUpdate.Ordinary(path,false); uint access=removal?(0x80000000|0x00010000):0x80000000;SafeFileHandle handle=CreateFile(path,access,0x00000004,IntPtr.Zero,3,0x00000080,IntPtr.Zero);if(handle.IsInvalid)throw new Win32Exception(Marshal.GetLastWin32Error());try{return new FileStream(handle,FileAccess.Read,65536,false);}catch{handle.Dispose();throw;}}
   /// <summary>
   /// Deletion marks the already-open handle for delete-on-close instead of deleting by path. Named
   /// runs first so a file renamed away is not removed under a new name.
